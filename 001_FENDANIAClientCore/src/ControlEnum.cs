@@ -10,6 +10,8 @@ namespace FENDANIA.Client.Core
         Finish,
         Other,
         BarCode,
-        UserFunctions
+        UserFunctions,
+        RemoveCommand,
+        BehindCommand
     }
 }

@@ -9,7 +9,7 @@ namespace FENDANIA.Client.Core
 {
   public static class Extensions
   {
-    public static bool StringToBoolean(string value)
+    public static bool StringToBoolean(this string value)
     {
       if (string.IsNullOrEmpty(value))
         return false;
@@ -29,7 +29,7 @@ namespace FENDANIA.Client.Core
     /// </summary>
     /// <param name="value">Textovy retezec k ziskani hodnoty</param>
     /// <returns>Konvertovana hodnota</returns>
-    public static decimal StringToDecimal(string value)
+    public static decimal StringToDecimal(this string value)
     {
       if (string.IsNullOrEmpty(value))
         return 0;
@@ -67,7 +67,7 @@ namespace FENDANIA.Client.Core
     /// </summary>
     /// <param name="value">Cislo</param>
     /// <returns>textova reprezentace predaneho decimal cisla</returns>
-    public static string DecimalToString(decimal value)
+    public static string DecimalToString(this decimal value)
     {
       return value.ToString(new NumberFormatInfo { NumberDecimalSeparator = "." });
     }
@@ -114,7 +114,7 @@ namespace FENDANIA.Client.Core
         return Encoding.UTF8.GetBytes(str);
     }
 
-    public static object GetColumnValue(DataRow row, string columnName)
+    public static object GetColumnValue(this DataRow row, string columnName)
     {
       DataColumn lColumn = string.IsNullOrEmpty(columnName) ? null : row?.Table?.Columns[columnName];
 

@@ -8,6 +8,7 @@ namespace FENDANIA.Client.Core
         None,
         Next,
         Back,
-        Abort
+        Abort,
+        NoChange
     }
 }

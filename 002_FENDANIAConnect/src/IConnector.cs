@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Specialized;
-using FENDANIA.Connect.Text.NameEncoder;
-using FENDANIA.Connect.Logging;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using FENDANIA.Connect.Security;
-using FENDANIA.Connect.Text.Encoders;
 
 namespace FENDANIA.Connect
 {

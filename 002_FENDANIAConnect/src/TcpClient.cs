@@ -28,7 +28,7 @@ namespace FENDANIA.Connect
 			var stream = GetStream();
 			if (stream == null)
 				return;
-			Connect.Extensions.Clear(stream);
+			FENDANIA.Connect.Extensions.Clear(stream);
 		}
 	}
 }

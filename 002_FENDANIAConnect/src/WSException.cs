@@ -35,7 +35,7 @@ namespace FENDANIA.Connect
             this.Date = date;
             this.Version = version;
         }
-        public WSException(string message, DateTime date, string version, string faultCode, string faultActor, string faultString, string source, string className, string msgID, string mainMSG, string detailMSG, Exception innerException) : base(message, innerException)
+        public WSException(string message, DateTime date, string version, string faultCode, string faultActor, string faultString, string source, string className, string msgID, string mainMSG, string detailMSG, Exception innerException = null) : base(message, innerException)
         {
             Date = date;
             Version = version;

@@ -370,9 +370,10 @@ namespace FENDANIA.Connect
 						if (client != null)
 							client.Close();
 					}
-					else
+					else if (client?.Client != null)
 					{
-						// A kept socket stays open; only its timeouts are restored.
+						// A kept socket stays open; only its timeouts are restored. A socket closed
+						// by a failed call has none left to restore.
 						SetTimeouts(client, originalSendTimeout, originalReceiveTimeout);
 					}
 				}

@@ -10,6 +10,7 @@ using Xamarin.Forms.Platform.Android;
 using Color = Android.Graphics.Color;
 using System.Globalization;
 
+[assembly: ExportRenderer(typeof(CustomEntry), typeof(CustomEntryRenderer))]
 namespace FENDANIA.Client.XamarinForms.Controls.Droid
 {
     /// <summary>

@@ -11,7 +11,7 @@ using MasterDetailPage = Xamarin.Forms.MasterDetailPage;
 
 using Xamarin.Forms.Platform.Android.AppCompat;
 
-
+[assembly: ExportRenderer(typeof(NavigationPage), typeof(CustomNavigationPageRenderer))]
 namespace FENDANIA.Client.XamarinForms.Controls.Droid
 {
     /// <summary>

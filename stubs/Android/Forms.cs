@@ -98,6 +98,9 @@ namespace Xamarin.Forms.Platform.Android
 
         private void Render(Element element)
         {
+            // A page shown by the platform sends its alerts at once instead of keeping them pending.
+            if (element is Page page)
+                page.IsPlatformEnabled = true;
             if ((element is NavigationPage || element is Entry) && !renderers.ContainsKey(element))
             {
                 var rendererType = Registrar.Registered.GetHandlerType(element.GetType())

@@ -29,9 +29,15 @@ namespace Android.Content
                     throw new ArgumentException("Receiver not registered: " + receiver);
         }
 
+        /// <summary>
+        /// The intent is parcelled as it is now: later changes of its bundles don't travel.
+        /// </summary>
         public void SendBroadcast(Intent intent)
         {
-            AndroidStandIn.Host.Broadcast(intent);
+            var copy = new Intent().SetAction(intent.Action);
+            foreach (var extra in intent.Extras.Values)
+                copy.Extras.Values[extra.Key] = OS.Bundle.Parcel(extra.Value);
+            AndroidStandIn.Host.Broadcast(copy);
         }
     }
 
@@ -133,6 +139,18 @@ namespace Android.OS
         public string GetString(string key) => Get(key) as string;
         public Bundle GetBundle(string key) => Get(key) as Bundle;
         public ICollection<string> KeySet() => Values.Keys;
+
+        internal static object Parcel(object value)
+        {
+            if (value is Bundle bundle)
+            {
+                var copy = new Bundle();
+                foreach (var item in bundle.Values)
+                    copy.Values[item.Key] = Parcel(item.Value);
+                return copy;
+            }
+            return value is IParcelable[] array ? array.Select(item => (IParcelable)Parcel(item)).ToArray() : value;
+        }
     }
 }
 

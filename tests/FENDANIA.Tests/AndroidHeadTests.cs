@@ -1,0 +1,140 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using AndroidStandIn;
+using FENDANIA.Client.XamarinForms.Controls;
+using FENDANIA.Client.XamarinForms.Controls.Droid;
+using Device = FENDANIA.Stubs.Device.Device;
+using FENDANIA.Stubs.WmsServer;
+using FENDANIA.WMS.Client;
+using Xamarin.Forms;
+using Xunit;
+
+namespace FENDANIA.Tests
+{
+    [CollectionDefinition("Device", DisableParallelization = true)]
+    public class DeviceCollection
+    {
+    }
+
+    [Collection("Device")]
+    public class AndroidHeadTests : IDisposable
+    {
+        private readonly WmsServer server = new WmsServer();
+        private readonly Device device = new Device();
+
+        public AndroidHeadTests()
+        {
+            foreach (var file in Directory.GetFiles(TestData.Folder, "FENDANIA.Client.Stock.*"))
+                File.Delete(file);
+        }
+
+        public void Dispose() => server.Dispose();
+
+        /// <summary>
+        /// Behind the licence: App.Core connected to the server stand-in, then Login tapped.
+        /// </summary>
+        private string OpenBatchesList()
+        {
+            device.Start();
+            App.Core.Config.SetParam("UseEncryption", "false");
+            Licensed.Connect(App.Core, server.IccmAddress, "skladnik", "sklad123");
+            return device.Execute("tap 5");
+        }
+
+        private static System.Collections.Generic.IEnumerable<Element> Descendants(Element element) =>
+            ((IElementController)element).LogicalChildren.SelectMany(child => new[] { child }.Concat(Descendants(child)));
+
+        private static int Control(string screen, string label) =>
+            int.Parse(screen.Split('\n').First(line => line.Contains("] " + label + ":")).TrimStart('[').Split(']')[0]);
+
+        [Fact]
+        public void ScanNarrowsTheBatchesListAsTypingDoes()
+        {
+            var screen = OpenBatchesList();
+            Assert.Contains("== Dávky", screen);
+            Assert.Contains("DAV-001", screen);
+            screen = device.Execute("scan DAV-002");
+            Assert.Contains("Zahájit dávku DAV-002 zákazníka Kovo Brno (2 řádků)?", screen);
+            Assert.DoesNotContain("DAV-001", screen);
+            device.Execute("no");
+            var barCode = Control(screen, "Čárový kód");
+            device.Execute("type " + barCode + " DAV-003");
+            screen = device.Execute("enter " + barCode);
+            Assert.Contains("Zahájit dávku DAV-003 zákazníka Hobby Market (1 řádků)?", screen);
+        }
+
+        [Fact]
+        public void TheCoreGetsAReaderOnlyWithDataWedge()
+        {
+            device.Start(dataWedge: false);
+            Assert.Null(App.Core.BarCodeReader);
+            device.Start();
+            Assert.NotNull(App.Core.BarCodeReader);
+            Assert.Equal("FENDANIA WMS", device.DataWedge.ProfileName);
+            Assert.Equal("true", device.DataWedge.Plugins["BDF"].GetString("bdf_send_hex"));
+        }
+
+        [Fact]
+        public void NavigationButtonGoesBackOnlyWhenPagesAreStacked()
+        {
+            OpenBatchesList();
+            var screen = device.Execute("up");
+            Assert.Contains("(Login)", screen);
+            Assert.False(App.Core.IsConnected);
+            Assert.Contains("(Login)", device.Execute("up"));
+        }
+
+        [Fact]
+        public void EntryRendererSelectsAllOnFocusAndLetsOnlyDigitsIntoNumbers()
+        {
+            device.Start();
+            Host.Run(() =>
+            {
+                var login = Descendants(device.TopPage).OfType<Entry>().First();
+                login.Focus();
+                Assert.True(((CustomEntryRenderer)device.Activity.GetRenderer(login)).Control.AllSelected);
+
+                CultureInfo.CurrentCulture = new CultureInfo("cs-CZ");
+                var renderer = new CustomEntryRenderer(device.Activity);
+                var number = new NumberEntry();
+                renderer.SetElement(number);
+                renderer.Control.Type("1a2,5.x");
+                Assert.Equal("12,5", renderer.Control.Text);
+                Assert.Equal(12.5m, number.Quantity);
+            });
+        }
+
+        [Fact]
+        public void NumberEntryTakesOnlyQuantitiesWithinItsLimits()
+        {
+            device.Start();
+            Host.Run(() =>
+            {
+                var entry = new NumberEntry { InputQuantity = 5, MaximumQuantity = 10 };
+                entry.Text = "4";
+                Assert.Equal(4m, entry.Quantity);
+                entry.Text = "7";
+                Assert.Equal(4m, entry.Quantity);
+                Assert.Equal("4", entry.Text);
+                entry.AllowedBiggerQuantity = true;
+                entry.Text = "7";
+                Assert.Equal(7m, entry.Quantity);
+                entry.Text = "11";
+                Assert.Equal(7m, entry.Quantity);
+                entry.Text = "";
+                Assert.Equal(0m, entry.Quantity);
+            });
+        }
+
+        [Fact]
+        public void StateToColorConverterColoursTheExpiry()
+        {
+            var converter = new StateToColorConverter();
+            Assert.Equal(Color.Red, converter.Convert("2", typeof(Color), null, CultureInfo.InvariantCulture));
+            Assert.Equal(Color.Orange, converter.Convert("1", typeof(Color), null, CultureInfo.InvariantCulture));
+            Assert.Equal(Color.Default, converter.Convert("0", typeof(Color), null, CultureInfo.InvariantCulture));
+        }
+    }
+}

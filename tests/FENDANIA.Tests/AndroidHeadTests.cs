@@ -18,13 +18,15 @@ namespace FENDANIA.Tests
     {
     }
 
-    [Collection("Device")]
-    public class AndroidHeadTests : IDisposable
+    /// <summary>
+    /// A fresh data folder, the server stand-in and the device for each test.
+    /// </summary>
+    public abstract class DeviceTests : IDisposable
     {
-        private readonly WmsServer server = new WmsServer();
-        private readonly Device device = new Device();
+        protected readonly WmsServer server = new WmsServer();
+        protected readonly Device device = new Device();
 
-        public AndroidHeadTests()
+        protected DeviceTests()
         {
             foreach (var file in Directory.GetFiles(TestData.Folder, "FENDANIA.Client.Stock.*"))
                 File.Delete(file);
@@ -35,7 +37,7 @@ namespace FENDANIA.Tests
         /// <summary>
         /// Behind the licence: App.Core connected to the server stand-in, then Login tapped.
         /// </summary>
-        private string OpenBatchesList()
+        protected string OpenBatchesList()
         {
             device.Start();
             App.Core.Config.SetParam("UseEncryption", "false");
@@ -43,11 +45,110 @@ namespace FENDANIA.Tests
             return device.Execute("tap 5");
         }
 
-        private static System.Collections.Generic.IEnumerable<Element> Descendants(Element element) =>
+        protected static System.Collections.Generic.IEnumerable<Element> Descendants(Element element) =>
             ((IElementController)element).LogicalChildren.SelectMany(child => new[] { child }.Concat(Descendants(child)));
 
-        private static int Control(string screen, string label) =>
+        protected static int Control(string screen, string label) =>
             int.Parse(screen.Split('\n').First(line => line.Contains("] " + label + ":")).TrimStart('[').Split(']')[0]);
+
+        protected static string DataFile(string extension) => Path.Combine(TestData.Folder, "FENDANIA.Client.Stock." + extension);
+    }
+
+    [Collection("Device")]
+    public class AndroidHeadTests : DeviceTests
+    {
+        [Fact]
+        public void StartShowsMainPageAfterOnStart()
+        {
+            File.WriteAllText(DataFile("state"), "<FENDANIA.Client.Stock/>");
+            var screen = device.Start();
+            Assert.Equal("== FENDANIA WMS\n[1] Uživatel: \n[2] Heslo: \n[3] Adresa serveru: \n[4] Remote: off\n[5] (Login)\nmenu 1: Odeslat log\n", screen);
+            Assert.False(File.Exists(DataFile("state")));
+            Assert.Equal("FENDANIA WMS", device.DataWedge.ProfileName);
+        }
+
+        [Fact]
+        public void LoginEndsInTheLicenceRefusal()
+        {
+            device.Start();
+            device.Execute("type 3 " + server.IccmAddress);
+            var screen = device.Execute("tap 5");
+            Assert.Contains("## Error: The input is not a valid Base-64 string", screen);
+            Assert.Contains("System.FormatException", File.ReadAllText(DataFile("log")));
+            device.Execute("ok");
+            device.Execute("type 1 skladnik");
+            device.Execute("type 2 sklad123");
+            Assert.Contains("## Error: The input is not a valid Base-64 string", device.Execute("tap 5"));
+            screen = device.Execute("ok");
+            Assert.Contains("[1] Uživatel: skladnik\n", screen);
+            Assert.DoesNotContain("(disabled)", screen);
+            Assert.False(App.Core.IsConnected);
+        }
+
+        [Fact]
+        public void SendLogSharesTheLogOnlyWhenThereIsOne()
+        {
+            var output = Console.Out;
+            var shared = new StringWriter();
+            Console.SetOut(shared);
+            try
+            {
+                device.Start();
+                device.Execute("menu 1");
+                Assert.DoesNotContain("Share:", shared.ToString());
+                App.Core.WriteToLog("Scanner failed");
+                device.Execute("menu 1");
+                Assert.Contains("Share: Odeslat log aplikace\n", shared.ToString());
+                Assert.Contains("Scanner failed", shared.ToString());
+            }
+            finally
+            {
+                Console.SetOut(output);
+            }
+        }
+
+        [Fact]
+        public void SettingsAreSavedOnSleepAndShownOnTheNextStart()
+        {
+            device.Start();
+            device.Execute("type 3 " + server.HttpAddress);
+            device.Execute("tap 4");
+            device.Execute("sleep");
+            var config = File.ReadAllText(DataFile("config"));
+            Assert.Contains(server.HttpAddress, config);
+            Assert.Contains("True", config);
+            var screen = device.Start();
+            Assert.Contains("[3] Adresa serveru: " + server.HttpAddress + "\n[4] Remote: on\n", screen);
+        }
+
+        [Fact]
+        public void SessionSavedOnSleepIsRefusedSilentlyByTheLicenceOnTheNextStart()
+        {
+            device.Start();
+            App.Core.Config.SetParam("UseEncryption", "false");
+            Licensed.Connect(App.Core, server.IccmAddress, "skladnik", "sklad123");
+            var ticket = App.Core.SessionID;
+            device.Execute("sleep");
+            Assert.Contains(ticket, File.ReadAllText(DataFile("state")));
+            var screen = device.Start();
+            Assert.DoesNotContain("##", screen);
+            Assert.False(App.Core.IsConnected);
+            Assert.False(File.Exists(DataFile("state")));
+            Assert.Contains("System.FormatException", File.ReadAllText(DataFile("log")));
+        }
+
+        [Fact]
+        public void BackOnTheBatchesListDisconnects()
+        {
+            Assert.Contains("== Dávky", OpenBatchesList());
+            var ticket = App.Core.SessionID;
+            Assert.True(server.HasSession(ticket));
+            var screen = device.Execute("back");
+            Assert.Contains("== FENDANIA WMS", screen);
+            Assert.DoesNotContain("(disabled)", screen);
+            Assert.False(App.Core.IsConnected);
+            Assert.False(server.HasSession(ticket));
+        }
 
         [Fact]
         public void ScanNarrowsTheBatchesListAsTypingDoes()

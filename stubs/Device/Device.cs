@@ -21,6 +21,7 @@ namespace FENDANIA.Stubs.Device
     {
         private readonly List<object> controls = new List<object>();
         private List<ToolbarItem> menu = new List<ToolbarItem>();
+        private string shown;
 
         public DataWedge DataWedge { get; } = new DataWedge();
         public FormsAppCompatActivity Activity { get; private set; }
@@ -67,7 +68,7 @@ namespace FENDANIA.Stubs.Device
         public string Screen()
         {
             WaitIdle();
-            return Host.Run(() =>
+            return shown = Host.Run(() =>
             {
                 var text = new StringBuilder();
                 var page = Activity.TopPage;
@@ -133,10 +134,12 @@ namespace FENDANIA.Stubs.Device
         }
 
         /// <summary>
-        /// Runs one command as the user gives it and answers the screen after it.
+        /// Runs one command as the user gives it and answers the screen after it: the first one that
+        /// differs from the screen before, or after a second the one that stays.
         /// </summary>
         public string Execute(string command)
         {
+            var before = shown;
             var parts = command.Trim().Split(new[] { ' ' }, 3);
             var n = parts.Length > 1 && int.TryParse(parts[1], out var number) ? number - 1 : -1;
             Host.Run(() =>
@@ -192,7 +195,10 @@ namespace FENDANIA.Stubs.Device
                         throw new ArgumentException("Unknown command: " + command);
                 }
             });
-            return Screen();
+            var watch = Stopwatch.StartNew();
+            while (Screen() == before && watch.ElapsedMilliseconds < 1000)
+                Thread.Sleep(50);
+            return shown;
         }
     }
 }

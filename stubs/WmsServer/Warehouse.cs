@@ -208,6 +208,19 @@ namespace FENDANIA.Stubs.WmsServer
             call.Response["MainDataSet"] = ds.GetXml();
         }
 
+        /// <summary>
+        /// The list's filter: the one asked for (the first when none), its name and the other as the next.
+        /// </summary>
+        private string Filter(Call call, ParamList data, string first, string second)
+        {
+            var filter = call.In("FilterID") == second ? second : first;
+            data["FilterID"] = filter;
+            data["FilterName"] = FilterNames[filter];
+            data["NextFilterID"] = filter == first ? second : first;
+            data["NextFilterName"] = FilterNames[data.GetParam("NextFilterID")];
+            return filter;
+        }
+
         private static void Invoke(Call call, ParamList invokeData)
         {
             call.Answer["InvokeData"] = invokeData;
@@ -229,12 +242,7 @@ namespace FENDANIA.Stubs.WmsServer
             switch (function)
             {
                 case "BatchesList":
-                    var filter = call.In("FilterID") == "Mine" ? "Mine" : "Open";
-                    var next = filter == "Open" ? "Mine" : "Open";
-                    data["FilterID"] = filter;
-                    data["FilterName"] = FilterNames[filter];
-                    data["NextFilterID"] = next;
-                    data["NextFilterName"] = FilterNames[next];
+                    var filter = Filter(call, data, "Open", "Mine");
                     data["AutoContinue"] = "1";
                     DataSet(call, "BATCHES", Batches.Where(b => !b.Finished && (filter == "Mine" ? b.User == call.User : b.User == "" || b.User == call.User)),
                         b => new[] { b.ID, b.Number, b.Customer, b.Lines.Count.ToString() }, b => b.Number,
@@ -248,7 +256,8 @@ namespace FENDANIA.Stubs.WmsServer
                     var batch = Batches.First(b => b.ID == call.In("BatchID"));
                     data["ProcessBarCode"] = "1";
                     data["InfoTextLine1"] = batch.Number + " " + batch.Customer;
-                    DataSet(call, "BATCHLINES", batch.Lines, l => new[] { l.ID, GoodsOf(l.GoodsID).Name, Number(l.Quantity), Number(l.Picked) }, null,
+                    var all = Filter(call, data, "All", "ToPick") == "All";
+                    DataSet(call, "BATCHLINES", batch.Lines.Where(l => all || l.Picked < l.Quantity), l => new[] { l.ID, GoodsOf(l.GoodsID).Name, Number(l.Quantity), Number(l.Picked) }, null,
                         "Goods", "Zboží", "Quantity", "Vychystat", "Picked", "Vychystáno");
                     break;
                 case "SourcePlaceSelect":
@@ -322,11 +331,7 @@ namespace FENDANIA.Stubs.WmsServer
                         "Goods", "Zboží", "Quantity", "Množství", "Charge", "Šarže");
                     break;
                 case "BatchInfo":
-                    var finished = call.In("FilterID") == "Finished";
-                    data["FilterID"] = finished ? "Finished" : "Open";
-                    data["FilterName"] = FilterNames[data.GetParam("FilterID")];
-                    data["NextFilterID"] = finished ? "Open" : "Finished";
-                    data["NextFilterName"] = FilterNames[data.GetParam("NextFilterID")];
+                    var finished = Filter(call, data, "Open", "Finished") == "Finished";
                     DataSet(call, "BATCHINFO", Batches.Where(b => b.Finished == finished),
                         b => new[] { b.ID, b.Number, b.Customer, Number(b.Lines.Sum(l => l.Picked)), Number(b.Lines.Sum(l => l.Quantity)) }, null,
                         "Number", "Dávka", "Customer", "Zákazník", "Picked", "Vychystáno", "Quantity", "Celkem");

@@ -37,11 +37,11 @@ namespace FENDANIA.Tests
         /// <summary>
         /// Behind the licence: App.Core connected to the server stand-in, then Login tapped.
         /// </summary>
-        protected string OpenBatchesList()
+        protected string OpenBatchesList(string login = "skladnik", string password = "sklad123")
         {
             device.Start();
             App.Core.Config.SetParam("UseEncryption", "false");
-            Licensed.Connect(App.Core, server.IccmAddress, "skladnik", "sklad123");
+            Licensed.Connect(App.Core, server.IccmAddress, login, password);
             return device.Execute("tap 5");
         }
 
@@ -151,7 +151,7 @@ namespace FENDANIA.Tests
         }
 
         [Fact]
-        public void ScanNarrowsTheBatchesListAsTypingDoes()
+        public void ScannedOrTypedNumberNarrowsTheListAndAsksToStartTheBatch()
         {
             var screen = OpenBatchesList();
             Assert.Contains("== Dávky", screen);
@@ -164,6 +164,9 @@ namespace FENDANIA.Tests
             device.Execute("type " + barCode + " DAV-003");
             screen = device.Execute("enter " + barCode);
             Assert.Contains("Zahájit dávku DAV-003 zákazníka Hobby Market (1 řádků)?", screen);
+            Assert.Contains("== Dávky", device.Execute("no"));
+            device.Execute("enter " + barCode);
+            Assert.Contains("== Vychystání dávky\n  DAV-003 Hobby Market\n", device.Execute("yes"));
         }
 
         [Fact]

@@ -169,7 +169,11 @@ namespace FENDANIA.Stubs.Device
                         Descendants(Activity.TopPage).OfType<RefreshView>().First().IsRefreshing = true;
                         break;
                     case "back":
-                        Activity.OnBackPressed();
+                        // A dialog on screen takes the back key and is cancelled, as Android's are.
+                        if (Host.Dialog != null)
+                            Host.Dialog.Answer(false);
+                        else
+                            Activity.OnBackPressed();
                         break;
                     case "up":
                         var toolbar = ((NavigationPageRenderer)Activity.GetRenderer(Activity.Application.MainPage)).Toolbar;

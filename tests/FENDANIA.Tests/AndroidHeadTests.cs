@@ -151,25 +151,6 @@ namespace FENDANIA.Tests
         }
 
         [Fact]
-        public void ScannedOrTypedNumberNarrowsTheListAndAsksToStartTheBatch()
-        {
-            var screen = OpenBatchesList();
-            Assert.Contains("== Dávky", screen);
-            Assert.Contains("DAV-001", screen);
-            screen = device.Execute("scan DAV-002");
-            Assert.Contains("Zahájit dávku DAV-002 zákazníka Kovo Brno (2 řádků)?", screen);
-            Assert.DoesNotContain("DAV-001", screen);
-            device.Execute("no");
-            var barCode = Control(screen, "Čárový kód");
-            device.Execute("type " + barCode + " DAV-003");
-            screen = device.Execute("enter " + barCode);
-            Assert.Contains("Zahájit dávku DAV-003 zákazníka Hobby Market (1 řádků)?", screen);
-            Assert.Contains("== Dávky", device.Execute("no"));
-            device.Execute("enter " + barCode);
-            Assert.Contains("== Vychystání dávky\n  DAV-003 Hobby Market\n", device.Execute("yes"));
-        }
-
-        [Fact]
         public void TheCoreGetsAReaderOnlyWithDataWedge()
         {
             device.Start(dataWedge: false);

@@ -36,6 +36,25 @@ namespace FENDANIA.Tests
         }
 
         [Fact]
+        public void ScannedOrTypedNumberNarrowsTheListAndAsksToStartTheBatch()
+        {
+            var screen = OpenBatchesList();
+            Assert.Contains("== Dávky", screen);
+            Assert.Contains("DAV-001", screen);
+            screen = device.Execute("scan DAV-002");
+            Assert.Contains("Zahájit dávku DAV-002 zákazníka Kovo Brno (2 řádků)?", screen);
+            Assert.DoesNotContain("DAV-001", screen);
+            device.Execute("no");
+            var barCode = Control(screen, "Čárový kód");
+            device.Execute("type " + barCode + " DAV-003");
+            screen = device.Execute("enter " + barCode);
+            Assert.Contains("Zahájit dávku DAV-003 zákazníka Hobby Market (1 řádků)?", screen);
+            Assert.Contains("== Dávky", device.Execute("no"));
+            device.Execute("enter " + barCode);
+            Assert.Contains("== Vychystání dávky\n  DAV-003 Hobby Market\n", device.Execute("yes"));
+        }
+
+        [Fact]
         public void PickTaskPicksTheTappedOrScannedLine()
         {
             OpenBatchesList();
@@ -155,7 +174,7 @@ namespace FENDANIA.Tests
         }
 
         [Fact]
-        public void InvokeStepBranches()
+        public async System.Threading.Tasks.Task InvokeStepBranches()
         {
             OpenBatchesList();
             device.Execute("scan DAV-002");
@@ -167,13 +186,12 @@ namespace FENDANIA.Tests
             var asked = Invoke(new ParamList { ["Confirmation"] = "Opravdu?", ["Invoke"] = "Function", ["Name"] = "BatchNew" });
             Assert.Contains("## Confirmation: Opravdu? [Yes / No]", device.Screen());
             Assert.Contains("== Dávky", device.Execute("no"));
-            Assert.Equal(FunctionResult.Abort, asked.Result);
-            Assert.Throws<NotImplementedException>(() => Invoke(new ParamList { ["Invoke"] = "Print" }).GetAwaiter().GetResult());
-            Assert.Throws<NullReferenceException>(() =>
-                Invoke(new ParamList { ["Invoke"] = "Task", ["TaskData"] = "PickTask" }, new ParamList { ["PickTask"] = new ParamList() }).GetAwaiter().GetResult());
+            Assert.Equal(FunctionResult.Abort, await asked);
+            await Assert.ThrowsAsync<NotImplementedException>(() => Invoke(new ParamList { ["Invoke"] = "Print" }));
+            await Assert.ThrowsAsync<NullReferenceException>(() =>
+                Invoke(new ParamList { ["Invoke"] = "Task", ["TaskData"] = "PickTask" }, new ParamList { ["PickTask"] = new ParamList() }));
 
-            var result = Invoke(new ParamList { ["FunctionResult"] = "4", ["ResetBarCode"] = "1", ["RefreshFunction"] = "1" }).Result;
-            Assert.Equal(FunctionResult.None, result);
+            Assert.Equal(FunctionResult.None, await Invoke(new ParamList { ["FunctionResult"] = "4", ["ResetBarCode"] = "1", ["RefreshFunction"] = "1" }));
             Assert.Equal(FunctionResult.NoChange, list.FunctionResult);
             var screen = device.Screen();
             Assert.Contains("DAV-001", screen);

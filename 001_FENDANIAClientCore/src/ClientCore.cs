@@ -58,7 +58,7 @@ namespace FENDANIA.Client.Core
       _login = login;
       _password = password;
 
-      if (serverAddress.Substring(0, 4).ToLower() == "http")
+      if (serverAddress?.StartsWith("http", StringComparison.OrdinalIgnoreCase) == true)
       {
         wsQI = new WSConnector();
 

@@ -71,11 +71,11 @@ namespace FENDANIA.Tests
         public void LoginEndsInTheLicenceRefusal()
         {
             device.Start();
-            device.Execute("type 3 " + server.IccmAddress);
             var screen = device.Execute("tap 5");
             Assert.Contains("## Error: The input is not a valid Base-64 string", screen);
             Assert.Contains("System.FormatException", File.ReadAllText(DataFile("log")));
             device.Execute("ok");
+            device.Execute("type 3 " + server.IccmAddress);
             device.Execute("type 1 skladnik");
             device.Execute("type 2 sklad123");
             Assert.Contains("## Error: The input is not a valid Base-64 string", device.Execute("tap 5"));

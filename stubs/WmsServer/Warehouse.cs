@@ -214,10 +214,11 @@ namespace FENDANIA.Stubs.WmsServer
         private string Filter(Call call, ParamList data, string first, string second)
         {
             var filter = call.In("FilterID") == second ? second : first;
+            var next = filter == first ? second : first;
             data["FilterID"] = filter;
             data["FilterName"] = FilterNames[filter];
-            data["NextFilterID"] = filter == first ? second : first;
-            data["NextFilterName"] = FilterNames[data.GetParam("NextFilterID")];
+            data["NextFilterID"] = next;
+            data["NextFilterName"] = FilterNames[next];
             return filter;
         }
 

@@ -15,6 +15,16 @@ namespace FENDANIA.Tests
     [Collection("Device")]
     public class WmsScreensTests : DeviceTests
     {
+        /// <summary>
+        /// Behind the licence, the batch scanned on the Batches list and its start confirmed.
+        /// </summary>
+        private string OpenBatch(string number)
+        {
+            OpenBatchesList();
+            device.Execute("scan " + number);
+            return device.Execute("yes");
+        }
+
         [Fact]
         public void BatchesListSwitchesItsFilterAndLoadsAgain()
         {
@@ -57,9 +67,7 @@ namespace FENDANIA.Tests
         [Fact]
         public void PickTaskPicksTheTappedOrScannedLine()
         {
-            OpenBatchesList();
-            device.Execute("scan DAV-001");
-            device.Execute("yes");
+            OpenBatch("DAV-001");
             var screen = device.Execute("tap 2");
             Assert.Contains("== Skladová položka\n[1] Šarže:   Expirace:   Množství:  200\n[2] Šarže:  M6-B Expirace:  2099-06-30 Množství:  50\n", screen);
             Assert.Contains("== Množství\n[1] Zboží: Matice M6 (disabled)\n[2] Množství: 10\n", device.Execute("tap 2"));
@@ -79,9 +87,7 @@ namespace FENDANIA.Tests
         [Fact]
         public void QuantityScreenKeepsItsLimitsAndBackPicksNothing()
         {
-            OpenBatchesList();
-            device.Execute("scan DAV-002");
-            device.Execute("yes");
+            OpenBatch("DAV-002");
             device.Execute("scan 8591234000035");
             var screen = device.Execute("tap 1");
             Assert.Contains("== Množství\n[1] Zboží: Lepidlo Herkules 250 g (disabled)\n[2] Množství: 5\n[3] MJ: ks (disabled)\n[4] Expirace: 2025-06-30 (disabled)\n"
@@ -106,9 +112,7 @@ namespace FENDANIA.Tests
         [Fact]
         public void BatchIsFinishedOrGivenBack()
         {
-            OpenBatchesList();
-            device.Execute("scan DAV-001");
-            device.Execute("yes");
+            OpenBatch("DAV-001");
             Assert.Contains("## Confirmation: Přerušit dávku a vrátit ji?", device.Execute("back"));
             Assert.Contains("== Vychystání dávky", device.Execute("no"));
             Assert.Equal("skladnik", server.Warehouse.Batches[0].User);
@@ -139,9 +143,7 @@ namespace FENDANIA.Tests
         [Fact]
         public void UserFunctionsShowStockAndBatches()
         {
-            OpenBatchesList();
-            device.Execute("scan DAV-001");
-            device.Execute("yes");
+            OpenBatch("DAV-001");
             var screen = device.Execute("menu 3");
             Assert.Contains("== Uživatelské funkce\n[1] Funkce:  Informace o zboží\n", screen);
             device.Execute("tap 1");

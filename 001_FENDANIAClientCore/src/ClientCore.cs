@@ -404,7 +404,6 @@ namespace FENDANIA.Client.Core
 
           lConn.SetParam("ServerAddress", _serverAddress);
           lConn.SetParam("LoginName", _login);
-          lConn.SetParam("Password", _password);
           lConn.SetParam("SessionID", SessionID);
 
           lWriter.WriteStartElement(Application);

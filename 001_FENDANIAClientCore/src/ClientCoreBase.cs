@@ -235,9 +235,14 @@ namespace FENDANIA.Client.Core
         {
             get { return barCodeReader; }
             // A non-null reader gets OnReadBarCode attached, which routes scans to
-            // CurrentFunction.
+            // CurrentFunction; the reader it replaces is detached.
             set
             {
+                if (barCodeReader != null)
+                {
+                    barCodeReader.OnReadBarCode -= OnReadBarCode;
+                }
+
                 barCodeReader = value;
 
                 if (barCodeReader != null)
@@ -429,12 +434,13 @@ namespace FENDANIA.Client.Core
         protected virtual void Dispose(bool disposing)
         {
             // Repeated calls do nothing after the first. Disposing raises Disconnected through
-            // Disconnect and releases the ping timer.
+            // Disconnect, detaches the barcode reader and releases the ping timer.
             if (!disposed)
             {
                 if (disposing)
                 {
                     Disconnect();
+                    BarCodeReader = null;
                     pingTimer?.Dispose();
                     pingTimer = null;
                 }

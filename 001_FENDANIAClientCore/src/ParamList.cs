@@ -157,7 +157,7 @@ namespace FENDANIA.Client.Core
                         break;
 
                     if (xmlReader.NodeType == XmlNodeType.Element && xmlReader.Name == xmlObjectPart.ItemElement)
-                        paramList[xmlReader.GetAttribute(xmlObjectPart.KeyNameAttribute)] = xmlReader.ReadElementContentAsString();
+                        paramList[xmlReader.GetAttribute(xmlObjectPart.KeyNameAttribute)] = xmlReader.ReadString();
                     else if (xmlReader.NodeType == XmlNodeType.Element && xmlReader.Name == xmlObjectPart.Element)
                         ObjectItemFromXml(xmlReader, xmlReader.GetAttribute(xmlObjectPart.NameAttribute),
                             ParamListByName(paramList, xmlReader.GetAttribute(xmlObjectPart.NameAttribute), true), xmlObjectPart, depth + 1);
@@ -173,8 +173,8 @@ namespace FENDANIA.Client.Core
         }
 
         /// <summary>
-        /// Copies every column of the row into child list "key", records the data set name as DSID,
-        /// and keeps the row as source for the XML type attribute.
+        /// Copies every column of the row as text into child list "key", records the data set name
+        /// as DSID, and keeps the row as source for the XML type attribute.
         /// </summary>
         public void IncludeDataRow(string key, DataRow dataRow)
         {
@@ -184,7 +184,7 @@ namespace FENDANIA.Client.Core
                 keyParamList.SetParam("DSID", dataRow.Table.DataSet.DataSetName);
                 keyParamList.SourceObject = dataRow;
                 foreach (DataColumn c in dataRow.Table.Columns)
-                    keyParamList[c.ColumnName] = dataRow[c];
+                    keyParamList[c.ColumnName] = dataRow[c].ToString();
             }
         }
 

@@ -70,7 +70,7 @@ namespace FENDANIA.Client.Core
                     // restored on failure so the step can be retried.
                     NextStep = null;
                     RunningStep = runningStep;
-                    var step = responseData.ParamListByName(runningStep, false);
+                    var step = responseData.ParamListByName(runningStep, false) ?? throw new NotSupportedException("The step {" + runningStep + "} of task {" + Name + "} is not found");
                     // When the step names task data whose owner is a TaskProcessing, it runs
                     // within that task.
                     var task = responseData.ParamListByName(step.GetParam("TaskData"), false)?.Owner as TaskProcessing;

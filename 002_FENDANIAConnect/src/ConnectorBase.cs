@@ -161,22 +161,26 @@ namespace FENDANIA.Connect
         /// </summary>
         public void Logout()
         {
-            // Pinging stops first so the timer cannot use the ticket while it is being cleared.
-            // Credentials are cleared even when LogoutInternal throws.
-            StopPing();
-            try
+            // Pinging stops first, and the lock waits for a running ping, so the timer cannot use
+            // the ticket while it is being cleared. Credentials are cleared even when
+            // LogoutInternal throws.
+            lock (_syncLock)
             {
-                if (IsConnected)
-                    LogoutInternal();
-            }
-            catch (Exception)
-            {
-            }
-            finally
-            {
-                Ticket = null;
-                _userName = null;
-                _password = null;
+                StopPing();
+                try
+                {
+                    if (IsConnected)
+                        LogoutInternal();
+                }
+                catch (Exception)
+                {
+                }
+                finally
+                {
+                    Ticket = null;
+                    _userName = null;
+                    _password = null;
+                }
             }
         }
 
@@ -213,14 +217,18 @@ namespace FENDANIA.Connect
             if (!CheckLicense(methodName))
                 throw new SecurityException($"Method {methodName} not allowed.");
 
-            // This uses the stored credentials. After Logout they are null, and Login throws.
-            if (!IsConnected)
-                Login(_userName, _password);
+            // The lock keeps a timer ping, and its re-login, out of this call.
+            lock (_syncLock)
+            {
+                // This uses the stored credentials. After Logout they are null, and Login throws.
+                if (!IsConnected)
+                    Login(_userName, _password);
 
-            NameValueCollection returnValue = null;
-            CallWithReconnect(methodName,
-                () => { returnValue = CallWSInternal(methodName, parameters, sendTimeout, receiveTimeout); });
-            return returnValue;
+                NameValueCollection returnValue = null;
+                CallWithReconnect(methodName,
+                    () => { returnValue = CallWSInternal(methodName, parameters, sendTimeout, receiveTimeout); });
+                return returnValue;
+            }
         }
 
         /// <summary>
@@ -290,7 +298,7 @@ namespace FENDANIA.Connect
                     {
                         // This marker in the message is taken as an ended session: the ticket is
                         // dropped, and any WSException without it is rethrown unchanged.
-                        if (wsException.Message.IndexOf("#ICCM_T_EXPR#", StringComparison.InvariantCulture) > 0)
+                        if (wsException.Message.IndexOf("#ICCM_T_EXPR#", StringComparison.InvariantCulture) >= 0)
                         {
                             Ticket = null;
                             // Login and Logout are never retried, so a failing re-login cannot
@@ -364,7 +372,7 @@ namespace FENDANIA.Connect
                 // Only a running timer is rescheduled; a stopped one picks up the new value on the
                 // next StartPing.
                 if (_pingStarted)
-                    StartPing();
+                    _pingTimer?.Change(value, value);
             }
         }
         #endregion
@@ -377,8 +385,8 @@ namespace FENDANIA.Connect
         protected void StartPing()
         {
             // An already running timer is left alone, so calling this again does not push its
-            // schedule back.
-            if (_pingStarted || _isReconnecting)
+            // schedule back. Without KeepConnection there is no pinging.
+            if (_pingStarted || _isReconnecting || !KeepConnection)
                 return;
             _pingTimer?.Change(PingTimeout, PingTimeout);
             _pingStarted = true;
@@ -410,11 +418,15 @@ namespace FENDANIA.Connect
         private void SendPing(object state)
         {
             // Timer ticks can overlap when a ping takes longer than PingTimeout; a tick that
-            // arrives while a ping is still running is skipped.
-            if (_isPinging)
+            // arrives while a ping or a call is still running is skipped.
+            if (_isPinging || !Monitor.TryEnter(_syncLock))
                 return;
             try
             {
+                // A tick left over from before Logout finds neither a session nor a user, and
+                // neither pings nor arms the timer again.
+                if (!IsConnected && string.IsNullOrEmpty(_userName))
+                    return;
                 _isPinging = true;
                 // A ping that finds the session ended logs in again with the stored credentials.
                 // All errors are swallowed so nothing escapes onto the timer thread.
@@ -426,6 +438,7 @@ namespace FENDANIA.Connect
             finally
             {
                 _isPinging = false;
+                Monitor.Exit(_syncLock);
             }
         }
         #endregion

@@ -93,15 +93,25 @@ namespace FENDANIA.Connect
         public static async Task<string> ReadDelphiStreamAsStringAsync(this Stream stream, Encoding encoding = null)
         {
             var lenData = new byte[4];
-            var recData = new byte[8192];
 
             if (await stream.ReadAsync(lenData, 0, 4) != 4)
             {
                 throw new Exception("Invalid stream length");
             }
 
-            var n = await stream.ReadAsync(recData, 0, BitConverter.ToInt32(lenData, 0));
-            return (encoding ?? Encoding.UTF8).GetString(recData, 0, n);
+            // The payload may be longer than one read returns, so reading goes on to its length.
+            var recData = new byte[BitConverter.ToInt32(lenData, 0)];
+            var nRead = 0;
+            while (nRead < recData.Length)
+            {
+                var n = await stream.ReadAsync(recData, nRead, recData.Length - nRead);
+                if (n == 0)
+                {
+                    throw new EndOfStreamException();
+                }
+                nRead += n;
+            }
+            return (encoding ?? Encoding.UTF8).GetString(recData, 0, nRead);
         }
 
         public static void WriteAsDelphiStream(this Stream stream, params byte[][] byteArrays)
@@ -145,14 +155,20 @@ namespace FENDANIA.Connect
             int totalSize = 0;
             foreach (var a in byteArrays)
             {
-                totalSize += a.Length;
+                if (a != null)
+                {
+                    totalSize += a.Length;
+                }
             }
             var lenData = BitConverter.GetBytes(totalSize);
             await stream.WriteAsync(lenData, 0, lenData.Length);
             //write all buffers
             foreach (var a in byteArrays)
             {
-                await stream.WriteAsync(a, 0, a.Length);
+                if (a != null)
+                {
+                    await stream.WriteAsync(a, 0, a.Length);
+                }
             }
             await stream.FlushAsync();
         }
@@ -181,19 +197,39 @@ namespace FENDANIA.Connect
             }
 
             var bytesRead = 0;
-            var readCompleted = new AutoResetEvent(false);
-
-            stream.BeginRead(buffer, offset, count, ar =>
-                {
-                    bytesRead = ((Stream)ar.AsyncState).EndRead(ar);
-                    readCompleted.Set();
-                }, stream);
-
-            if (!readCompleted.WaitOne(timeout, false))
+            Exception readError = null;
+            using (var readCompleted = new AutoResetEvent(false))
             {
-                throw new TimeoutException();
+                // A read error is handed to the caller; after a timeout the event may be gone.
+                stream.BeginRead(buffer, offset, count, ar =>
+                    {
+                        try
+                        {
+                            bytesRead = ((Stream)ar.AsyncState).EndRead(ar);
+                        }
+                        catch (Exception x)
+                        {
+                            readError = x;
+                        }
+                        try
+                        {
+                            readCompleted.Set();
+                        }
+                        catch (ObjectDisposedException)
+                        {
+                        }
+                    }, stream);
+
+                if (!readCompleted.WaitOne(timeout, false))
+                {
+                    throw new TimeoutException();
+                }
             }
 
+            if (readError != null)
+            {
+                throw readError;
+            }
             return bytesRead;
         }
 
@@ -205,17 +241,38 @@ namespace FENDANIA.Connect
                 return;
             }
 
-            var writeCompleted = new AutoResetEvent(false);
-
-            stream.BeginWrite(buffer, offset, count, ar =>
-                {
-                    ((Stream)ar.AsyncState).EndWrite(ar);
-                    writeCompleted.Set();
-                }, stream);
-
-            if (!writeCompleted.WaitOne(timeout, false))
+            Exception writeError = null;
+            using (var writeCompleted = new AutoResetEvent(false))
             {
-                throw new TimeoutException();
+                // A write error is handed to the caller; after a timeout the event may be gone.
+                stream.BeginWrite(buffer, offset, count, ar =>
+                    {
+                        try
+                        {
+                            ((Stream)ar.AsyncState).EndWrite(ar);
+                        }
+                        catch (Exception x)
+                        {
+                            writeError = x;
+                        }
+                        try
+                        {
+                            writeCompleted.Set();
+                        }
+                        catch (ObjectDisposedException)
+                        {
+                        }
+                    }, stream);
+
+                if (!writeCompleted.WaitOne(timeout, false))
+                {
+                    throw new TimeoutException();
+                }
+            }
+
+            if (writeError != null)
+            {
+                throw writeError;
             }
         }
 
@@ -264,6 +321,7 @@ namespace FENDANIA.Connect
 
             var endReadEvent = new ManualResetEventSlim(false);
             var bytesRead = 0;
+            Exception readError = null;
             var buffer = new byte[16 * 1024];
             var ms = new MemoryStream();
 
@@ -282,6 +340,10 @@ namespace FENDANIA.Connect
                             }
                             catch (ObjectDisposedException)
                             {
+                            }
+                            catch (Exception x)
+                            {
+                                readError = x;
                             }
                             finally
                             {
@@ -302,17 +364,17 @@ namespace FENDANIA.Connect
                         : new[] { endReadEvent.WaitHandle, breakHandle };
 
                     var idx = WaitHandle.WaitAny(waitHandles, timeout);
+                    if (readError != null)
+                    {
+                        throw readError;
+                    }
 
                     //if breakEvent with exit loop
+                    //a read still pending is ended by its callback, which then finds ms and the event gone
                     if (idx == WaitHandle.WaitTimeout
                         || idx == 1
                         || bytesRead == 0)
                     {
-                        if (!ar.IsCompleted)
-                        {
-                            input.EndRead(ar);
-                        }
-
                         break;
                     }
                     else

@@ -264,8 +264,30 @@ namespace Android.Widget
     {
         private string text = string.Empty;
 
+        private global::Android.Text.InputTypes inputType = global::Android.Text.InputTypes.ClassText;
+
         public global::Android.Text.IKeyListener KeyListener { get; set; }
-        public global::Android.Text.InputTypes InputType { get; set; } = global::Android.Text.InputTypes.ClassText;
+
+        /// <summary>
+        /// Setting the input type also sets the key listener that goes with it: for numbers, as on
+        /// Android before 8.0, digits and a point (with NumberFlagDecimal) whatever the culture.
+        /// </summary>
+        public global::Android.Text.InputTypes InputType
+        {
+            get => inputType;
+            set
+            {
+                inputType = value;
+                KeyListener = value.HasFlag(global::Android.Text.InputTypes.ClassNumber)
+                    ? global::Android.Text.Method.DigitsKeyListener.GetInstance("0123456789" + (value.HasFlag(global::Android.Text.InputTypes.NumberFlagDecimal) ? "." : ""))
+                    : null;
+            }
+        }
+
+        /// <summary>
+        /// Only the input type that the soft keyboard follows; the key listener stays.
+        /// </summary>
+        public void SetRawInputType(global::Android.Text.InputTypes type) => inputType = type;
         public bool SelectAllOnFocus { get; private set; }
         public bool AllSelected { get; private set; }
         public event EventHandler TextChanged;

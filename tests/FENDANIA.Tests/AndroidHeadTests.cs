@@ -130,6 +130,7 @@ namespace FENDANIA.Tests
             var ticket = App.Core.SessionID;
             device.Execute("sleep");
             Assert.Contains(ticket, File.ReadAllText(DataFile("state")));
+            Assert.DoesNotContain("sklad123", File.ReadAllText(DataFile("state")));
             var screen = device.Start();
             Assert.DoesNotContain("##", screen);
             Assert.False(App.Core.IsConnected);
@@ -187,6 +188,7 @@ namespace FENDANIA.Tests
                 renderer.SetElement(number);
                 renderer.Control.Type("1a2,5.x");
                 Assert.Equal("12,5", renderer.Control.Text);
+                Assert.Equal(Android.Text.InputTypes.ClassNumber | Android.Text.InputTypes.NumberFlagDecimal, renderer.Control.InputType);
                 Assert.Equal(12.5m, number.Quantity);
             });
         }

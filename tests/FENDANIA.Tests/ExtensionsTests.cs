@@ -1,7 +1,10 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using FENDANIA.Client.Core;
 using Xunit;
 using ConnectExtensions = FENDANIA.Connect.Extensions;
@@ -62,13 +65,51 @@ namespace FENDANIA.Tests
         }
 
         [Fact]
-        public void DelphiStreamIsReadBackAsWritten()
+        public async Task DelphiStreamIsReadBackAsWritten()
         {
             var stream = new MemoryStream();
             ConnectExtensions.WriteAsDelphiStream(stream, Encoding.UTF8.GetBytes("XEXE "), null, Encoding.UTF8.GetBytes("action=ping"));
             Assert.Equal(4 + 16, stream.Length);
             stream.Position = 0;
             Assert.Equal("XEXE action=ping", ConnectExtensions.ReadDelphiStreamAsString(stream));
+
+            var answer = new string('x', 10000);
+            stream = new MemoryStream();
+            ConnectExtensions.WriteAsDelphiStream(stream, Encoding.UTF8.GetBytes(answer));
+            stream.Position = 0;
+            Assert.Equal(answer, await ConnectExtensions.ReadDelphiStreamAsStringAsync(stream));
+        }
+
+        [Fact]
+        public void SocketReadsEndWhileThePeerStaysAndFailWhenItResets()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                using (var client = new System.Net.Sockets.TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+                using (var peer = listener.AcceptTcpClient())
+                {
+                    peer.GetStream().Write(Encoding.UTF8.GetBytes("QI__"), 0, 4);
+                    var read = Task.Run(() => ConnectExtensions.ReadAllBytes(client.GetStream()));
+                    Assert.True(read.Wait(5000));
+                    Assert.Equal("QI__", Encoding.UTF8.GetString(read.Result));
+                }
+
+                using (var client = new System.Net.Sockets.TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+                using (var peer = listener.AcceptTcpClient())
+                {
+                    var read = Task.Run(() => ConnectExtensions.Read(client.GetStream(), new byte[4], 0, 4, 5000));
+                    System.Threading.Thread.Sleep(200);
+                    peer.Client.LingerState = new LingerOption(true, 0);
+                    peer.Client.Close();
+                    Assert.ThrowsAny<IOException>(() => read.GetAwaiter().GetResult());
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
     }
 }

@@ -50,6 +50,17 @@ namespace FENDANIA.Tests
         }
 
         [Fact]
+        public void ItemsWithNoWhitespaceBetweenThemAreAllRead()
+        {
+            var read = new ParamList();
+            Read(read, "<R><Object Name=\"A\"><Item Key=\"x\">1</Item><Item Key=\"y\">2</Item></Object>" +
+                "<Object Name=\"B\"><Item Key=\"z\">3</Item></Object><Object Name=\"C\"><Item Key=\"w\">4</Item></Object></R>");
+            Assert.Equal("2", read.GetParam("A.y"));
+            Assert.Equal("3", read.GetParam("B.z"));
+            Assert.Equal("4", read.GetParam("C.w"));
+        }
+
+        [Fact]
         public void DottedNamesNeedExistingChildren()
         {
             var list = new ParamList { ["A"] = new ParamList() };
@@ -78,12 +89,16 @@ namespace FENDANIA.Tests
             var table = ds.Tables.Add("Record");
             table.Columns.Add("ID");
             table.Columns.Add("Name");
-            var row = table.Rows.Add("7", "B-7");
+            table.Columns.Add("Quantity", typeof(int));
+            table.Columns.Add("Note");
+            var row = table.Rows.Add("7", "B-7", 5, null);
 
             var list = new ParamList();
             list.IncludeDataRow("MainDataRow", row);
             Assert.Equal("BATCHES", list.GetParam("MainDataRow.DSID"));
-            Assert.Equal("B-7", list.GetParam("MainDataRow.Name").ToString());
+            Assert.Equal("B-7", list.GetParam("MainDataRow.Name"));
+            Assert.Equal("5", list.GetParam("MainDataRow.Quantity"));
+            Assert.Equal("", list.GetParam("MainDataRow.Note"));
             Assert.Contains("Type=\"DataRow\"", Write(list));
         }
 

@@ -98,15 +98,16 @@ namespace FENDANIA.WMS.Client.Droid.BarCode
                 {
                     output = "Source: MSR, Length: " + byteCount + ", Data: " + dataString + "\r\n";
                 }
-                // Any exception from event handlers is swallowed here, so a failing handler does
-                // not escape OnReceive.
+                // Any exception from event handlers is written to the app's log here, so a failing
+                // handler does not escape OnReceive.
                 try
                 {
                     // dataString can be null here if the broadcast carried no data extra.
                     reader?.BarCodeRead(type, dataString);
                 }
-                catch (Exception)
+                catch (Exception x)
                 {
+                    App.Core?.WriteToLog(x.ToString());
                 }
             }
         }

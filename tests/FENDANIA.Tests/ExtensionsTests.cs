@@ -81,7 +81,7 @@ namespace FENDANIA.Tests
         }
 
         [Fact]
-        public void SocketReadsEndWhileThePeerStaysAndFailWhenItResets()
+        public async Task SocketReadsEndWhileThePeerStaysAndFailWhenItResets()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -92,18 +92,18 @@ namespace FENDANIA.Tests
                 {
                     peer.GetStream().Write(Encoding.UTF8.GetBytes("QI__"), 0, 4);
                     var read = Task.Run(() => ConnectExtensions.ReadAllBytes(client.GetStream()));
-                    Assert.True(read.Wait(5000));
-                    Assert.Equal("QI__", Encoding.UTF8.GetString(read.Result));
+                    Assert.Same(read, await Task.WhenAny(read, Task.Delay(5000)));
+                    Assert.Equal("QI__", Encoding.UTF8.GetString(await read));
                 }
 
                 using (var client = new System.Net.Sockets.TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
                 using (var peer = listener.AcceptTcpClient())
                 {
                     var read = Task.Run(() => ConnectExtensions.Read(client.GetStream(), new byte[4], 0, 4, 5000));
-                    System.Threading.Thread.Sleep(200);
+                    await Task.Delay(200);
                     peer.Client.LingerState = new LingerOption(true, 0);
                     peer.Client.Close();
-                    Assert.ThrowsAny<IOException>(() => read.GetAwaiter().GetResult());
+                    await Assert.ThrowsAnyAsync<IOException>(() => read);
                 }
             }
             finally

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -391,9 +390,6 @@ namespace FENDANIA.Connect
                 endReadEvent.Dispose();
             }
         }
-
-        public static bool TryParseExactCompat(this DateTime dateTime, string s, string format, IFormatProvider provider, DateTimeStyles style, out DateTime result)
-            => DateTime.TryParseExact(s, format, provider, style, out result);
 
         public static byte[] RemoveISO7816d4Padding(this byte[] input)
         {

@@ -419,8 +419,7 @@ namespace FENDANIA.Connect
 			// back to the current time when it does not match the format.
 			if (!string.IsNullOrEmpty(retval["$WSError"]))
 			{
-				var dt = default(DateTime);
-				if (!dt.TryParseExactCompat(retval["Date"], "yyyy-MM-dd HH:mm:ss", null, System.Globalization.DateTimeStyles.None, out dt))
+				if (!DateTime.TryParseExact(retval["Date"], "yyyy-MM-dd HH:mm:ss", null, System.Globalization.DateTimeStyles.None, out var dt))
 					dt = DateTime.Now;
 				throw new WSException(retval["Message"], dt, retval["Version"], retval["FaultCode"],
 					retval["FaultActor"], retval["FaultString"], retval["source"], retval["ClassName"], retval["MsgID"],

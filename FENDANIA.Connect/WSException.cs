@@ -22,10 +22,9 @@ namespace FENDANIA.Connect
             // A null or empty date leaves Date at DateTime.MinValue instead of failing.
             if(!string.IsNullOrEmpty(date))
             {
-                DateTime rslt = default(DateTime);
                 // Only the exact form "yyyy-MM-dd HH:mm:ss" is accepted, such as "2020-01-31
                 // 14:05:09"; on a mismatch Date stays at its default.
-                if(Extensions.TryParseExactCompat(rslt, date, "yyyy-MM-dd HH:mm:ss", null, DateTimeStyles.None, out rslt))
+                if(DateTime.TryParseExact(date, "yyyy-MM-dd HH:mm:ss", null, DateTimeStyles.None, out DateTime rslt))
                     this.Date = rslt;
             }
             this.Version = version;

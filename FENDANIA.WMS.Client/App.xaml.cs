@@ -1,6 +1,5 @@
 namespace FENDANIA.WMS.Client
 {
-    using FENDANIA.Client.Core;
     using Microsoft.AppCenter;
     using Microsoft.AppCenter.Crashes;
     using Xamarin.Forms;
@@ -34,7 +33,7 @@ namespace FENDANIA.WMS.Client
             Core.LoadAppState();
 
             // reader init if need
-            (Core as ClientCoreBase)?.BarCodeReader?.Init();
+            Core?.BarCodeReader?.Init();
         }
 
         protected override void OnSleep()
@@ -46,7 +45,7 @@ namespace FENDANIA.WMS.Client
             Core.SaveState();
 
             // reader close if need
-            (Core as ClientCoreBase)?.BarCodeReader?.Close();
+            Core?.BarCodeReader?.Close();
         }
 
         /// <summary>
@@ -57,7 +56,7 @@ namespace FENDANIA.WMS.Client
             // Handle when your app resumes
 
             // reader init if need
-            (Core as ClientCoreBase)?.BarCodeReader?.Init();
+            Core?.BarCodeReader?.Init();
         }
 
     }

@@ -2,10 +2,8 @@ using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
 using FENDANIA.Client.Core;
 using FENDANIA.Client.XamarinForms.Controls;
-using FENDANIA.WMS;
 using FENDANIA.WMS.ViewModels;
 using System;
-using System.Collections;
 using System.ComponentModel;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -21,8 +19,8 @@ namespace FENDANIA.WMS.Client
     /// </summary>
     public string ServerAddress
     {
-      get { return ((ClientCoreBase)App.Core).Config.GetParam("ServerAddress"); }
-      set { ((ClientCoreBase)App.Core).Config.SetParam("ServerAddress", value); }
+      get { return App.Core.Config.GetParam("ServerAddress"); }
+      set { App.Core.Config.SetParam("ServerAddress", value); }
     }
     public string LoginName { get; set; }
     public string Password { get; set; }
@@ -31,14 +29,14 @@ namespace FENDANIA.WMS.Client
     /// </summary>
     public bool RemoteAddress
     {
-      get { return ((ClientCoreBase)App.Core).Config.GetParam("RemoteAddress").StringToBoolean(); }
-      set { ((ClientCoreBase)App.Core).Config.SetParam("RemoteAddress", value.ToString()); }
+      get { return App.Core.Config.GetParam("RemoteAddress").StringToBoolean(); }
+      set { App.Core.Config.SetParam("RemoteAddress", value.ToString()); }
     }
     /// <summary>
     /// Fields are editable only while the page is enabled and no connection is open, so settings
     /// cannot change mid-session.
     /// </summary>
-    public bool SettingIsEnabled => IsEnabled && !((ClientCoreBase)App.Core).IsConnected;
+    public bool SettingIsEnabled => IsEnabled && !App.Core.IsConnected;
 
     /// <summary>
     /// Constructor
@@ -48,7 +46,7 @@ namespace FENDANIA.WMS.Client
       // This Function Is Generated - Please do Not Remove
       InitializeComponent();
       // Binding On Local Action or Property
-      Title = $"{((Hashtable)((ClientCoreBase)App.Core).UITexts)["AppCaption"]}";
+      Title = $"{App.Core.UITexts["AppCaption"]}";
       // Bindings below resolve their paths against this page's own properties.
       BindingContext = this;
       serverAddress.SetBinding(VisualElement.IsEnabledProperty, nameof(SettingIsEnabled), BindingMode.OneWay);
@@ -60,7 +58,7 @@ namespace FENDANIA.WMS.Client
       remoteAddress.SetBinding(VisualElement.IsEnabledProperty, nameof(SettingIsEnabled), BindingMode.OneWay);
       remoteAddress.SetBinding(LabeledSwitch.IsToggledProperty, nameof(RemoteAddress), BindingMode.TwoWay);
       // Bind Action Or Property On Core
-      ((ClientCoreBase)App.Core).PropertyChanged += (sender, e) =>
+      App.Core.PropertyChanged += (sender, e) =>
       {
         // Core may raise this off the UI thread, so the refresh is marshalled to the main thread
         // before touching bindings.
@@ -73,7 +71,7 @@ namespace FENDANIA.WMS.Client
         Order = ToolbarItemOrder.Secondary
       };
       button.Clicked += async (s, e) => {
-        var text = ((ClientCoreBase)App.Core).GetAppLog();
+        var text = App.Core.GetAppLog();
         // An empty or null log opens no share sheet.
         if (!String.IsNullOrEmpty(text))
         {
@@ -92,7 +90,7 @@ namespace FENDANIA.WMS.Client
     /// </summary>
     /// <param name="sender"></param>
     /// <param name="e"></param>
-    async void LoginButtolClick(object sender, EventArgs e)
+    async void LoginButtonClick(object sender, EventArgs e)
     {
       // Disabled first so a second tap cannot start another login while this one awaits.
       IsEnabled = false;
@@ -100,7 +98,7 @@ namespace FENDANIA.WMS.Client
       {
         OnPropertyChanged(nameof(SettingIsEnabled));
         // Connects only when not already connected, so an existing session is reused.
-        if (!((ClientCoreBase)App.Core).IsConnected)
+        if (!App.Core.IsConnected)
         {
           await App.Core.ConnectAsync(ServerAddress, LoginName, Password);
         }
@@ -108,20 +106,20 @@ namespace FENDANIA.WMS.Client
         {
           // The batch list runs to completion inside this await; disconnecting waits until the
           // user leaves it.
-          using (var function = new BatchesList((ClientCore)App.Core, null, null, null))
+          using (var function = new BatchesList(App.Core, null, null, null))
           {
             await function.Execute();
           }
         }
         catch (Exception error)
         {
-          await ((ClientCoreBase)App.Core).ShowExceptionMessage(error);
+          await App.Core.ShowExceptionMessage(error);
         }
         finally
         {
           // Disconnect runs even if the list failed, and its own error is shown separately so it
           // does not replace the list error.
-          if (((ClientCoreBase)App.Core).IsConnected)
+          if (App.Core.IsConnected)
           {
             try
             {
@@ -129,14 +127,14 @@ namespace FENDANIA.WMS.Client
             }
             catch (Exception error)
             {
-              await ((ClientCoreBase)App.Core).ShowExceptionMessage(error);
+              await App.Core.ShowExceptionMessage(error);
             }
           }
         }
       }
       catch (Exception error)
       {
-        await ((ClientCoreBase)App.Core).ShowExceptionMessage(error);
+        await App.Core.ShowExceptionMessage(error);
       }
       finally
       {

@@ -104,7 +104,7 @@ namespace FENDANIA.Client.Core
         protected void ConnectionInit()
         {
             CommandRequest cmd = GetCallServer("ConnectionInit", true);
-            cmd.SetParam("UID", SystemInfo.MACAdress);
+            cmd.SetParam("UID", SystemInfo.MACAddress);
             cmd.SetParam("OS", SystemInfo.OSType);
             cmd.SetParam("OSRelease", SystemInfo.OSRelease);
             cmd.CallServer();

@@ -368,18 +368,18 @@ namespace FENDANIA.Client.Core
 
    public partial class FunctionBase
    {
-      public static FunctionBase GetFunction(ClientCoreBase core, string functionName, FunctionBase initFuncion, ParamList functionData = null, TaskProcessing initTask = null)
+      public static FunctionBase GetFunction(ClientCoreBase core, string functionName, FunctionBase initFunction, ParamList functionData = null, TaskProcessing initTask = null)
       {
-         // Resolved in the same assembly and namespace as initFuncion, for example "A.B" + "Step2"
-         // gives "A.B.Step2". initFuncion must be non-null, and an unknown name throws
+         // Resolved in the same assembly and namespace as initFunction, for example "A.B" + "Step2"
+         // gives "A.B.Step2". initFunction must be non-null, and an unknown name throws
          // TypeLoadException.
-         return GetFunction(core, initFuncion.GetType().Assembly.GetType(initFuncion.GetType().Namespace + "." + functionName, true), initFuncion, functionData, initTask);
+         return GetFunction(core, initFunction.GetType().Assembly.GetType(initFunction.GetType().Namespace + "." + functionName, true), initFunction, functionData, initTask);
       }
-      public static FunctionBase GetFunction(ClientCoreBase core, Type functionType, FunctionBase initFuncion = null, ParamList functionData = null, TaskProcessing initTask = null)
+      public static FunctionBase GetFunction(ClientCoreBase core, Type functionType, FunctionBase initFunction = null, ParamList functionData = null, TaskProcessing initTask = null)
       {
          // The first public constructor must accept (core, initFunction, data, task) in that
          // order.
-         return (FunctionBase)functionType.GetConstructors()[0].Invoke(new object[] { core, initFuncion, functionData, initTask });
+         return (FunctionBase)functionType.GetConstructors()[0].Invoke(new object[] { core, initFunction, functionData, initTask });
       }
    }
 

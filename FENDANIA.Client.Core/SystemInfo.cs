@@ -24,7 +24,7 @@ namespace FENDANIA.Client.Core
         /// Returns the first nonempty address of a wireless or Ethernet adapter; if none matches it
         /// returns the last adapter examined, possibly empty.
         /// </summary>
-        public static string MACAdress
+        public static string MACAddress
         {
             get
             {

@@ -19,13 +19,13 @@ namespace FENDANIA.WMS.ViewModels
     public string this[string name] => this.GetColumnValue(name)?.ToString();
     #endregion Properties
 
-    #region Contructor
+    #region Constructor
     public WMSRow(DataTable header, DataRow row)
     {
       this.Header = header;
       this.Row = row;
     }
-    #endregion Contructor
+    #endregion Constructor
 
     #region Methods
     /// <summary>

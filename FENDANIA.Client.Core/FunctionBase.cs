@@ -4,6 +4,7 @@ using System.Data;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
+using FENDANIA.Client.Core.BarCode;
 
 namespace FENDANIA.Client.Core
 {
@@ -54,7 +55,7 @@ namespace FENDANIA.Client.Core
             }
          }
       }
-      protected FENDANIA.Client.Core.BarCode.ReadBarCodeArgs LastReadBarCode { get; private set; }
+      protected ReadBarCodeArgs LastReadBarCode { get; private set; }
       protected bool ProcessBarCode => Data.GetParam("ProcessBarCode").StringToBoolean();
       protected bool RequireBarCode => Data.GetParam("RequireBarCode").StringToBoolean();
       protected bool EnteredBarCode => Data.GetParam("EnteredBarCode").StringToBoolean();
@@ -145,18 +146,18 @@ namespace FENDANIA.Client.Core
          RefreshCommand = Core.CreateICommand(async () => await LoadData(LoadDataMode.Reload), () => GUIEnabled);
          BarCodeReadCommand = Core.CreateICommand(async (parameter) =>
          {
-            var readBarCode = (FENDANIA.Client.Core.BarCode.ReadBarCodeArgs)parameter;
+            var readBarCode = (ReadBarCodeArgs)parameter;
             BarCodeDisplay = readBarCode.DisplayString;
             await BarCodeChange(readBarCode);
-         }, (parameter) => (parameter is FENDANIA.Client.Core.BarCode.ReadBarCodeArgs) && GUIEnabled && BarCodePanelVisible);
+         }, (parameter) => (parameter is ReadBarCodeArgs) && GUIEnabled && BarCodePanelVisible);
          // Reuses the last scan while the text has not been retyped, since retyping clears
          // LastReadBarCode; otherwise the typed text is wrapped as a scan.
-         BarCodeDisplayChangeCommand = Core.CreateICommand(async () => await BarCodeChange(LastReadBarCode ?? new FENDANIA.Client.Core.BarCode.ReadBarCodeArgs(BarCodeDisplay)), () => GUIEnabled && BarCodePanelVisible);
+         BarCodeDisplayChangeCommand = Core.CreateICommand(async () => await BarCodeChange(LastReadBarCode ?? new ReadBarCodeArgs(BarCodeDisplay)), () => GUIEnabled && BarCodePanelVisible);
          UserFunctionsCommand = Core.CreateICommand(async () =>
          {
             // Typed text is wrapped as a scan so the calls that follow can use LastReadBarCode.
             if (LastReadBarCode == null && !String.IsNullOrEmpty(BarCodeDisplay))
-               LastReadBarCode = new FENDANIA.Client.Core.BarCode.ReadBarCodeArgs(BarCodeDisplay);
+               LastReadBarCode = new ReadBarCodeArgs(BarCodeDisplay);
             await ControlClick(ControlEnum.UserFunctions);
          }, () => GUIEnabled && UserFunctionsVisible);
       }
@@ -229,7 +230,7 @@ namespace FENDANIA.Client.Core
       {
          return ControlClick(control.ToString());
       }
-      protected async Task BarCodeChange(FENDANIA.Client.Core.BarCode.ReadBarCodeArgs readBarCode)
+      protected async Task BarCodeChange(ReadBarCodeArgs readBarCode)
       {
          GUIEnabled = false;
          try
@@ -266,7 +267,7 @@ namespace FENDANIA.Client.Core
          }
       }
 
-      public void ReadBarCode(FENDANIA.Client.Core.BarCode.ReadBarCodeArgs readBarCode)
+      public void ReadBarCode(ReadBarCodeArgs readBarCode)
       {
          // Scans arriving while busy or with the panel hidden are dropped.
          if (GUIEnabled && BarCodePanelVisible)
@@ -297,7 +298,7 @@ namespace FENDANIA.Client.Core
          CloseWaitEvent.WaitOne();
       }
 
-      protected void FunctionResultApply(FENDANIA.Client.Core.FunctionResult result)
+      protected void FunctionResultApply(FunctionResult result)
       {
          FunctionResult = result;
          if (result == FunctionResult.Next || result == FunctionResult.Back || result == FunctionResult.Abort)

@@ -352,7 +352,7 @@ namespace FENDANIA.Connect
 								if (!("Logout".Equals(methodName, StringComparison.CurrentCultureIgnoreCase) || "Ping".Equals(methodName, StringComparison.CurrentCultureIgnoreCase))
 								)
 								{
-									throw new Connect.WSException(socketException.Message,
+									throw new WSException(socketException.Message,
 										null, null, socketException);
 								}
 							}

@@ -11,7 +11,7 @@ namespace FENDANIA.Connect
 	/// <summary>
 	/// Asynchronous variant; takes the ticket explicitly and does not store login state.
 	/// </summary>
-	public class ICCMConnectorAsync : FENDANIA.Connect.ICCMConnector
+	public class ICCMConnectorAsync : ICCMConnector
 	{
 		public ICCMConnectorAsync()
 			: base()
@@ -136,7 +136,7 @@ namespace FENDANIA.Connect
 			{
 				// Only direct SocketExceptions are wrapped; ones nested in an IOException pass
 				// through unchanged.
-				throw new Connect.WSException(x.Message, null, null, x);
+				throw new WSException(x.Message, null, null, x);
 			}
 			finally
 			{

@@ -57,7 +57,7 @@ namespace FENDANIA.Client.XamarinForms.Controls.Droid
                 {
                     // The accepted characters follow the current culture, so the separator may be
                     // "," or ".", not a fixed point.
-                    Control.KeyListener = DigitsKeyListener.GetInstance("1234567890" + System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
+                    Control.KeyListener = DigitsKeyListener.GetInstance("1234567890" + CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
                     // The raw input type only makes the soft keyboard show the numeric layout with
                     // a decimal key; setting InputType would replace the key listener above.
                     Control.SetRawInputType(Android.Text.InputTypes.NumberFlagDecimal | Android.Text.InputTypes.ClassNumber);

@@ -40,7 +40,7 @@ namespace FENDANIA.Client.Core
                 }
                 else if (enable)
                 {
-                    _timer?.Change(-1, -1);
+                    _timer?.Change(Timeout.Infinite, Timeout.Infinite);
                     enable = false;
                 }
             }
@@ -53,8 +53,8 @@ namespace FENDANIA.Client.Core
         public TimerHelper(TimerCallback callback)
         {
             _callback = callback;
-            // Created stopped (due time -1); Enable starts it.
-            _timer = new Timer(OnTimer, null, -1, -1);
+            // Created stopped (due time Timeout.Infinite); Enable starts it.
+            _timer = new Timer(OnTimer, null, Timeout.Infinite, Timeout.Infinite);
         }
 
         private void OnTimer(object state)

@@ -42,17 +42,6 @@ namespace FENDANIA.Client.XamarinForms.Controls.Droid
 
                 };
 
-                // This local function duplicates the lambda above but is never attached to
-                // FocusChange.
-                void OnFocusChange(object sender, Android.Views.View.FocusChangeEventArgs focusArgs)
-                {
-                    if (focusArgs.HasFocus && (Element as CustomEntry).SelectAllOnFocus)
-                    {
-                        Control.SetSelectAllOnFocus(true);
-                        Control.SelectAll();
-                    }
-                }
-
                 if (Element is NumberEntry)
                 {
                     // The accepted characters follow the current culture, so the separator may be

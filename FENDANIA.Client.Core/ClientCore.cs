@@ -218,7 +218,7 @@ namespace FENDANIA.Client.Core
           CallServerException lException = new CallServerException(lErrorMessage, e);
 
           commArgs.commType = CommType.ctError;
-          commArgs.data = lException.Message.ToString();
+          commArgs.data = lException.Message;
           OnChangeCommunication(this, commArgs);
 
           throw lException;
@@ -282,8 +282,8 @@ namespace FENDANIA.Client.Core
 
           if (FRequestID > 1)
           {
-            FCallDurationAvg = (int)(FCallDurationAvg / 2);
-            FPrepareDurationAvg = (int)(FPrepareDurationAvg / 2);
+            FCallDurationAvg = FCallDurationAvg / 2;
+            FPrepareDurationAvg = FPrepareDurationAvg / 2;
           }
         }
         finally

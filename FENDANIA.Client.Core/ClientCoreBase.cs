@@ -120,7 +120,7 @@ namespace FENDANIA.Client.Core
 
         public void LoadUITexts()
         {
-            GetCallServer("LoadUITexts", true).CallServer().FParams.CopyDataToParamList(UITexts); ;
+            GetCallServer("LoadUITexts", true).CallServer().FParams.CopyDataToParamList(UITexts);
         }
 
         /// <summary>
@@ -247,7 +247,7 @@ namespace FENDANIA.Client.Core
 
                 if (barCodeReader != null)
                 {
-                    barCodeReader.OnReadBarCode += new BarCodeReadHandler(OnReadBarCode);
+                    barCodeReader.OnReadBarCode += OnReadBarCode;
                 }
             }
         }
@@ -406,7 +406,7 @@ namespace FENDANIA.Client.Core
         {
             // Exceptions raised through reflection arrive wrapped, so one level is unwrapped to
             // show the inner message.
-            return ShowErrorMessage((ex is TargetInvocationException ? ex.InnerException : ex).Message.ToString());
+            return ShowErrorMessage((ex is TargetInvocationException ? ex.InnerException : ex).Message);
         }
 
         public virtual IFunctionView GetFunctionView(FunctionBase function)

@@ -74,10 +74,7 @@ namespace FENDANIA.Client.Core
                     // When the step names task data whose owner is a TaskProcessing, it runs
                     // within that task.
                     var task = responseData.ParamListByName(step.GetParam("TaskData"), false)?.Owner as TaskProcessing;
-                    if (task != null)
-                        requestCode = await Core.InvokeStep(step, responseData, currentFunction, task);
-                    else
-                        requestCode = await Core.InvokeStep(step, responseData, currentFunction, null);
+                    requestCode = await Core.InvokeStep(step, responseData, currentFunction, task);
                     // LastStep is only recorded if the step did not replace RunningStep while
                     // running.
                     if (RunningStep == runningStep)

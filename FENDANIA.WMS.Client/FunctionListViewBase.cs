@@ -3,7 +3,6 @@ using System.Data;
 
 using Xamarin.Forms;
 
-using FENDANIA.Client.Core;
 using FENDANIA.WMS.ViewModels;
 
 namespace FENDANIA.WMS.Client
@@ -16,16 +15,14 @@ namespace FENDANIA.WMS.Client
   {
     public FunctionListViewBase(FunctionViewModelBase viewModel) : base(viewModel)
     {
-      // The view model has to be a FunctionListBase, otherwise the cast throws.
-      var listFunction = (FunctionListBase)viewModel;
-      if (listFunction.FilterVisible)
+      if (viewModel.FilterVisible)
       {
         var tbiFilter = new ToolbarItem
         {
           Text = "Filtr",
           Priority = 10,
           Order = ToolbarItemOrder.Secondary,
-          Command = listFunction.ChangeFilterCommand
+          Command = viewModel.ChangeFilterCommand
         };
         // The binding replaces the fixed text with FilterName once it resolves.
         tbiFilter.SetBinding(MenuItem.TextProperty, "FilterName", BindingMode.OneWay);

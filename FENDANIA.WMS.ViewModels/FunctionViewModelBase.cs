@@ -54,9 +54,9 @@ namespace FENDANIA.WMS.ViewModels
 
         public override async Task<CommandResponse> LoadFunctionData(LoadDataMode loadMode)
         {
-            var Response = await base.LoadFunctionData(loadMode);
+            var response = await base.LoadFunctionData(loadMode);
 
-            var dsMain = Response.FParams.GetDataSet("MainDataSet");
+            var dsMain = response.FParams.GetDataSet("MainDataSet");
             WMSCollection ds = new WMSCollection();
             // The previous selection's ID is read before the list and selection are replaced, and
             // SetTable uses it to pick the row to select in the new data. A missing MainDataSet
@@ -68,7 +68,7 @@ namespace FENDANIA.WMS.ViewModels
             // MainDataRow.
             ListViewSelectedItem = row;
 
-            return Response;
+            return response;
         }
 
     }

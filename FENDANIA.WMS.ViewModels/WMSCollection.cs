@@ -29,7 +29,7 @@ namespace FENDANIA.WMS.ViewModels
       WMSRow selectedRow = null;
       if (this._data != null)
       {
-        foreach (DataRow row in this._data?.Rows)
+        foreach (DataRow row in this._data.Rows)
         {
           WMSRow wmsRow = new WMSRow(this._header, row);
           this.Add(wmsRow);

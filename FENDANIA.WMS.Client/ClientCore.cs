@@ -4,11 +4,10 @@ namespace FENDANIA.WMS.Client
     using FENDANIA.Client.Core.Xamarin;
     using FENDANIA.WMS.ViewModels;
     using global::Xamarin.Forms;
-    using FENDANIA.WMS;
 
     public class ClientCore : ClientCoreXamarinForms
     {
-        public ClientCore(global::Xamarin.Forms.Application application, string applicationName, string clientRelease) : base(application, applicationName, clientRelease)
+        public ClientCore(Application application, string applicationName, string clientRelease) : base(application, applicationName, clientRelease)
         {
         }
 

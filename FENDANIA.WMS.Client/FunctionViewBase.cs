@@ -1,6 +1,5 @@
 using Xamarin.Forms;
 
-using FENDANIA.Client.XamarinForms;
 using FENDANIA.Client.Core;
 using FENDANIA.Client.XamarinForms.Controls;
 using FENDANIA.WMS.ViewModels;

@@ -305,7 +305,7 @@ namespace FENDANIA.Connect
 							// send hello
 							netStream.Write(helloBytes, 0, helloBytes.Length);
 							// read hello result string
-							string helloResultString = netStream.ReadShortString(-1);
+							string receivedString = netStream.ReadShortString(-1);
 
 							// send prefix
 							netStream.Write(prefixBytes, 0, prefixBytes.Length);
@@ -313,12 +313,12 @@ namespace FENDANIA.Connect
 							netStream.WriteAsDelphiStream(cmdBytes, headerBytes, crlfBytes, bodyBytes);
 
 							// read prefix
-							helloResultString = netStream.ReadShortString(4);
-							if (helloResultString != prefix)
+							receivedString = netStream.ReadShortString(prefixBytes.Length);
+							if (receivedString != prefix)
 								throw new Exception("Invalid prefix");
 							// read response
-							helloResultString = netStream.ReadDelphiStreamAsString();
-							retval = ParseResponse(helloResultString);
+							receivedString = netStream.ReadDelphiStreamAsString();
+							retval = ParseResponse(receivedString);
 							break;
 						}
 						catch (Exception x)

@@ -117,7 +117,7 @@ namespace FENDANIA.Connect
 				await stream.WriteAsync(helloBytes, 0, helloBytes.Length);
 
 				// read hello result string
-				string helloResultString = await stream.ReadShortStringAsync(-1);
+				string receivedString = await stream.ReadShortStringAsync(-1);
 
 				// send prefix
 				await stream.WriteAsync(prefixBytes, 0, prefixBytes.Length);
@@ -125,12 +125,12 @@ namespace FENDANIA.Connect
 				await stream.WriteAsDelphiStreamAsync(cmdBytes, headerBytes, crlfBytes, bodyBytes);
 
 				// read prefix
-				helloResultString = await stream.ReadShortStringAsync(4);
-				if (helloResultString != ICCMConnector.prefix)
+				receivedString = await stream.ReadShortStringAsync(prefixBytes.Length);
+				if (receivedString != ICCMConnector.prefix)
 					throw new Exception("Invalid prefix");
 				// read response
-				helloResultString = await stream.ReadDelphiStreamAsStringAsync();
-				retval = ParseResponse(helloResultString);
+				receivedString = await stream.ReadDelphiStreamAsStringAsync();
+				retval = ParseResponse(receivedString);
 			}
 			catch (SocketException x)
 			{
